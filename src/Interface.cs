@@ -219,7 +219,6 @@ namespace RendaVex
       }
       else
       {
-        Form f = (Form)Control.FromHandle(owner.Handle);
         frm.ShowDialog(owner);
       }
 
@@ -799,7 +798,6 @@ namespace RendaVex
       else
       {
         IWin32Window owner = GetAcadWindow(Hwnd);
-        Form f = (Form)Control.FromHandle(owner.Handle);
         frm.ShowDialog(owner); // Prevent to be seen in Acad task bar
       }
 
@@ -860,7 +858,6 @@ namespace RendaVex
       }
       else
       {
-        Form f = (Form)Control.FromHandle(owner.Handle);
         frm.ShowDialog(owner); // Prevent to be seen in Acad task bar
       }
     }
