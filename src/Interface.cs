@@ -884,8 +884,7 @@ namespace RendaVex
         if (string.IsNullOrEmpty(AccessKey))
         {
           if (verbose != 0)
-            if (verbose != 0)
-              MessageBox.Show(owner, Functions.GetTranslatedMessage(-1, "La licencia demo de CivilCAD no puede ser liberada."), Functions.GetTranslatedMessage(-1, "Mensaje CivilCAD"), MessageBoxButtons.OK, MessageBoxIcon.Exclamation);
+            MessageBox.Show(owner, Functions.GetTranslatedMessage(-1, "La licencia demo de CivilCAD no puede ser liberada."), Functions.GetTranslatedMessage(-1, "Mensaje CivilCAD"), MessageBoxButtons.OK, MessageBoxIcon.Exclamation);
 
           return (0);
         }
