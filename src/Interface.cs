@@ -186,8 +186,7 @@ namespace RendaVex
 
     public static IWin32Window GetAcadWindow(int intHwnd)
     {
-      IntPtr _HWND = new IntPtr(intHwnd);
-      return new WindowWrapper(_HWND);
+      return new WindowWrapper(new IntPtr(intHwnd));
     }
 
     [ComVisible(true)]
