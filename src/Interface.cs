@@ -839,15 +839,15 @@ namespace RendaVex
 
       LicenseService.LicenseServiceClass ls = new LicenseService.LicenseServiceClass();
       ls.Timeout = -1;
-      string str1 = ls.GetFloatingLicensesInfo(AccessKey);
+      string licenseInfo = ls.GetFloatingLicensesInfo(AccessKey);
 
-      if (string.IsNullOrEmpty(str1))
+      if (string.IsNullOrEmpty(licenseInfo))
       {
         MessageBox.Show(owner, Functions.GetTranslatedMessage(-1, "Información de licencia no pudo ser recuperada."), "CivilCAD", MessageBoxButtons.OK, MessageBoxIcon.Exclamation);
         return;
       }
 
-      frmLicenseInfo frm = new frmLicenseInfo(str1);
+      frmLicenseInfo frm = new frmLicenseInfo(licenseInfo);
 
       if (Hwnd == -1)
       {
