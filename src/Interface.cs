@@ -166,7 +166,7 @@ namespace RendaVex
       AppContext.SetSwitch(DontEnableSchUseStrongCryptoName, false);
       System.Net.ServicePointManager.SecurityProtocol = System.Net.SecurityProtocolType.Tls12;
 
-      m_Features = (int)0;
+      m_Features = (int)CEFeature.None;
 
       m_Version = new CEVersion();
       m_Version.Major = 7;
@@ -910,7 +910,7 @@ namespace RendaVex
         int ret = ls.FreeFloatingLicense(AccessKey, compID);
 
         if (ret == (int)LicenseErrorStatus.Success)
-          m_Features = (int)LicenseErrorStatus.Success;
+          m_Features = (int)CEFeature.None;
 
         if (verbose != 0)
         {
